@@ -1,0 +1,11 @@
+namespace CelesteAutoRecord.Mod
+{
+    /// <summary>
+    /// Selects when recording begins.
+    /// </summary>
+    public enum RecordingMode
+    {
+        ModeA,
+        ModeB,
+    }
+}
