@@ -1,0 +1,1 @@
+namespace Celeste; public class Placeholder {}
