@@ -218,6 +218,104 @@ public static class BackgroundProcessing
     }
 
     /// <summary>
+    /// The worker: holds the job's worker lock for the whole run, waits its turn on the output's
+    /// processing lock, renders the map into Completed (without black frames when the job asks),
+    /// and keeps status.json current until it ends completed or failed. Returns the exit code.
+    /// </summary>
+    public static async Task<int> RunAsync(string jobPath, Action<string> log)
+    {
+        jobPath = Path.GetFullPath(jobPath);
+        using var worker = TryLock(Path.Combine(Path.GetDirectoryName(jobPath)!, "worker.lock"));
+        if (worker is null) { log("This job is already being processed by another worker."); return 1; }
+        var status = ReadStatus(jobPath) ?? new ProcessingStatus();
+        var estimator = new ProgressEstimator(RecordClock.Now);
+        var started = DateTimeOffset.UtcNow;
+        void Write(string state, string stage)
+        {
+            status.State = state; status.Stage = stage; status.Updated = DateTimeOffset.UtcNow;
+            status.ElapsedSeconds = (status.Updated - started).TotalSeconds;
+            JsonFiles.Save(StatusPath(jobPath), status);
+        }
+        status.ProcessId = Environment.ProcessId;
+        status.ProcessStarted = Process.GetCurrentProcess().StartTime.ToUniversalTime();
+        status.Error = "";
+        status.Fraction = null;
+        FileStream? processing = null;
+        try
+        {
+            Write("waiting", "preparing");
+            var job = JsonSerializer.Deserialize<ProcessingJob>(File.ReadAllText(jobPath), JsonFiles.Options)
+                ?? throw new InvalidDataException("Empty processing job.");
+            if (job.Schema != 1) throw new InvalidDataException("Unsupported processing job schema.");
+            var root = Path.Combine(job.OutputDirectory, ".autorecord");
+            MediaExporter.EnsureOwned(root, jobPath);
+            while ((processing = TryLock(Path.Combine(root, "processing.lock"))) is null) await Task.Delay(1000);
+            var run = IntervalSources.LoadRun(job.OutputDirectory, job.RunId);
+            var map = run.Maps.SingleOrDefault(m => m.Id == job.MapId) ?? throw new InvalidDataException("The job's map is not in its recording.");
+            if (!run.RecordingStopped || !map.Completed) throw new InvalidOperationException("Close the completed map recording before processing.");
+            status.MapName = map.Name; status.Partial = map.Partial; status.UserFinished = map.UserFinished;
+            Write("running", "preparing");
+            var config = job.Media;
+            var progress = new ProgressScope((fraction, stage) =>
+            {
+                estimator.Observe(fraction, RecordClock.Now);
+                status.Fraction = estimator.Fraction; status.EstimatedRemainingSeconds = estimator.Remaining(RecordClock.Now);
+                status.ProgressUpdated = DateTimeOffset.UtcNow;
+                Write("running", stage);
+            });
+            var media = new MediaExporter(config);
+            var final = MediaExporter.CompletedPath(run, map);
+            var scratch = Path.GetDirectoryName(jobPath)!;
+            double removed = 0;
+            if (config.RemoveBlackFrames)
+            {
+                var merged = Path.Combine(scratch, "merged.mkv");
+                await media.CompleteAsync(run, map, CancellationToken.None, merged, progress.Slice(0, .6));
+                if (!File.Exists(final))
+                    removed = (await new BlackFrameCleaner(config).CleanAsync(merged, final, Path.Combine(scratch, "black"), CancellationToken.None, progress.Slice(.6, .4))).RemovedSeconds;
+                File.Delete(merged);
+            }
+            else await media.CompleteAsync(run, map, CancellationToken.None, final, progress);
+            map.FinalPath = final;
+            JsonFiles.Save(Path.Combine(run.Directory, "session.json"), run);
+            status.FinalPath = final;
+            status.FinalSeconds = (await media.ProbeAsync(final)).VideoDuration;
+            status.RemovedBlackSeconds = removed;
+            status.FinalFile = MediaFileStamp.Read(final);
+            status.Fraction = 1; status.EstimatedRemainingSeconds = 0;
+            Write("completed", "done");
+            try { IntervalSources.CleanupVerified(run, map, config.CleanRawAfterExport, status.FinalFile); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
+            { status.CleanupWarning = exception.Message; Write("completed", "done"); }
+            log($"Completed: {final} ({status.FinalSeconds:F3}s, black removed {removed:F3}s)");
+            return 0;
+        }
+        catch (Exception exception)
+        {
+            status.Error = exception.Message;
+            Write("failed", status.Stage);
+            log(exception.Message);
+            return 1;
+        }
+        finally { processing?.Dispose(); }
+    }
+
+    /// <summary>
+    /// True while the worker named in the status is still alive: the process must exist and have
+    /// started when the status says, so a reused process id does not count.
+    /// </summary>
+    public static bool IsRunning(ProcessingStatus? status)
+    {
+        if (status is not { State: "running" or "waiting", ProcessId: > 0 }) return false;
+        try
+        {
+            using var process = Process.GetProcessById(status.ProcessId);
+            return !process.HasExited && Math.Abs((process.StartTime.ToUniversalTime() - status.ProcessStarted.UtcDateTime).TotalSeconds) < 2;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { return false; }
+    }
+
+    /// <summary>
     /// Returns an exclusive handle, creating the file if needed, or null if another process holds
     /// it; the caller owns and must dispose the stream.
     /// </summary>

@@ -139,7 +139,7 @@ public sealed class BlackFrameCleaner
         return result;
     }
     public async Task<BlackCleanupResult> CleanAsync(string input, string output,
-        string scratch, CancellationToken token, ProgressScope? progress = null)
+        string scratch, CancellationToken token = default, ProgressScope? progress = null)
     {
         // Paths are compared fully resolved, ignoring case on Windows, so the input is never
         // overwritten in place.
@@ -167,12 +167,12 @@ public sealed class BlackFrameCleaner
             // An output that already exists is kept rather than copied over, but is still
             // validated.
             if (!File.Exists(output)) { File.Copy(input, output); }
-            await media.ValidateAsync(output, info.VideoDuration, token, .15, progress?.Slice(.2, .8), true);
+            await media.ValidateAsync(output, info.VideoDuration, token, .15, progress?.Slice(.2, .8));
         }
         else
         {
             await media.RenderRangesAsync(input, ranges, output, scratch, token,
-                progress?.Slice(.2, .8), true);
+                progress?.Slice(.2, .8));
         }
         var cleaned = await media.ProbeAsync(output, token);
         // Tolerance grows with the number of cuts: 3 kept ranges allow 0.05 + 3/60 = 0.1 s.

@@ -161,7 +161,7 @@ public static class PictureClockCalibration
     /// </summary>
     public static async Task<List<MarkerMatch>> ReadAsync(string path, MediaInfo info, RecorderConfig config, CancellationToken token)
     {
-        using var doc = System.Text.Json.JsonDocument.Parse(await MediaExporter.ProcessAsync(config.FfprobePath, new(new[]{"-v","error","-read_intervals","%+8","-select_streams","v:0","-show_frames","-show_entries","frame=best_effort_timestamp_time","-of","json",path}), token));
+        using var doc = System.Text.Json.JsonDocument.Parse(await MediaExporter.ProcessAsync(config.FfprobePath, new[]{"-v","error","-read_intervals","%+8","-select_streams","v:0","-show_frames","-show_entries","frame=best_effort_timestamp_time","-of","json",path}, token));
         var times = doc.RootElement.GetProperty("frames").EnumerateArray().Select(f =>
             double.Parse(f.GetProperty("best_effort_timestamp_time").GetString()!, System.Globalization.CultureInfo.InvariantCulture) - info.FirstPts)
             .Where(t => t < 7.99999).ToArray();

@@ -15,6 +15,26 @@ internal sealed partial class ExportCoverage
 {
     public List<RunManifest> Runs { get; } = [];
     /// <summary>
+    /// Loads every run under the output's .autorecord folder, using <paramref name="current"/> in
+    /// place of its stored copy. A strict load fails on an unreadable run; otherwise that run is
+    /// left out.
+    /// </summary>
+    public static ExportCoverage Load(string outputDirectory, RunManifest? current, bool strict)
+    {
+        var coverage = new ExportCoverage();
+        if (current != null) coverage.Runs.Add(current);
+        var root = Path.Combine(outputDirectory, ".autorecord");
+        if (!Directory.Exists(root)) return coverage;
+        foreach (var directory in Directory.EnumerateDirectories(root, "*", new EnumerationOptions { AttributesToSkip = FileAttributes.ReparsePoint }))
+        {
+            var id = Path.GetFileName(directory);
+            if (!Guid.TryParseExact(id, "N", out _) || id == current?.Id || !File.Exists(Path.Combine(directory, "session.json"))) continue;
+            try { coverage.Runs.Add(IntervalSources.LoadRun(outputDirectory, id)); }
+            catch (Exception exception) when (!strict && exception is IOException or InvalidDataException or UnauthorizedAccessException) { }
+        }
+        return coverage;
+    }
+    /// <summary>
     /// Trusted published exports in the order Trust added them; Register uses the first one whose
     /// map covers a source map.
     /// </summary>

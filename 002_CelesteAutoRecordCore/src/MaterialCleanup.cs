@@ -93,7 +93,7 @@ public static class MaterialCleanup
                 if (candidate.Count != 0)
                 {
                     // A run's candidates are added all together or not at all.
-                    if (coverage.CanClean(run)) files.UnionWith(candidate);
+                    if (coverage.CanClean(run, true)) files.UnionWith(candidate);
                     else retained++;
                 }
             }

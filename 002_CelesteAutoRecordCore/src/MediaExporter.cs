@@ -17,14 +17,14 @@ public sealed class MediaExporter
     private async Task<string> FilterFileOptionAsync(CancellationToken token) => filterFileOption ??= (await ProcessAsync(config.FfmpegPath, ["-hide_banner", "-h", "full"], token)).Contains("-filter_complex_script", StringComparison.Ordinal) ? "-filter_complex_script" : "-/filter_complex";
     private static string Number(double value) => value.ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture);
 
-    public async Task CheckToolsAsync(CancellationToken token)
+    public async Task CheckToolsAsync(CancellationToken token = default)
     {
         await ProcessAsync(config.FfmpegPath, ["-version"], token); await ProcessAsync(config.FfprobePath, ["-version"], token);
         var encoders = await ProcessAsync(config.FfmpegPath, ["-hide_banner", "-encoders"], token);
         if (!encoders.Contains(" libx264 ", StringComparison.Ordinal) || !encoders.Contains(" aac ", StringComparison.Ordinal)) throw new InvalidOperationException("FFmpeg must include the libx264 and AAC encoders. Select the bundled FFmpeg in configuration.");
     }
 
-    public async Task<MediaInfo> ProbeAsync(string path, CancellationToken token)
+    public async Task<MediaInfo> ProbeAsync(string path, CancellationToken token = default)
     {
         // Packet timestamps are read instead of the container duration, which is more reliable for
         // recordings that were cut off or are still growing.
@@ -46,7 +46,27 @@ public sealed class MediaExporter
         using var audio = JsonDocument.Parse(await ProcessAsync(config.FfprobePath, ["-v", "error", "-select_streams", "a", "-show_entries", "stream=index", "-of", "json", path], token));
         // Duration is measured from the first timestamp, not from zero, so callers must add
         // FirstPts back when they turn relative offsets into source times.
-        return new(first, end - first, stream.GetProperty("width").GetInt32(), stream.GetProperty("height").GetInt32(), audio.RootElement.GetProperty("streams").GetArrayLength());
+        return new(first, end - first, stream.GetProperty("width").GetInt32(), stream.GetProperty("height").GetInt32(), audio.RootElement.GetProperty("streams").GetArrayLength(), 1 / fps);
+    }
+
+    /// <summary>
+    /// Probes a raw file of a stopped run once and keeps the result in the run's RawMedia, keyed
+    /// by the file's name under raw and trusted while the file's stamp still matches. The decode
+    /// duration is the container's own duration, when it states one.
+    /// </summary>
+    public async Task<MediaInfo> ProbeClosedAsync(RunManifest run, string path, CancellationToken token = default)
+    {
+        if (!run.RecordingStopped) throw new InvalidOperationException("Cannot probe a live recording.");
+        var key = Path.GetRelativePath(Path.Combine(run.Directory, "raw"), path);
+        if (run.RawMedia.TryGetValue(key, out var cached) && cached.File.Matches(path)) return cached.Info;
+        var stamp = MediaFileStamp.Read(path);
+        var info = await ProbeAsync(path, token);
+        using var format = JsonDocument.Parse(await ProcessAsync(config.FfprobePath, ["-v", "error", "-show_entries", "format=duration", "-of", "json", path], token));
+        if (format.RootElement.TryGetProperty("format", out var container) && container.TryGetProperty("duration", out var duration)
+            && double.TryParse(duration.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds))
+            info = info with { DecodeDuration = seconds };
+        run.RawMedia[key] = new CachedMediaInfo(stamp, info);
+        return info;
     }
 
     public async Task<string> ExportAsync(RunManifest run, ClipRequest request, IReadOnlyList<string> rawFiles, CancellationToken token)

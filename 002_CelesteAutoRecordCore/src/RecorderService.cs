@@ -566,12 +566,12 @@ public sealed class RecorderService : IAsyncDisposable {
         // Map-ending events close the whole capture. A dialog ends it without publishing; the
         // other kinds publish the run and map to ContinuationStore.
         switch (evt.Kind) {
-            case GameEventKind.Dialog or GameEventKind.Complete or GameEventKind.CompletionPending
+            case GameEventKind.Dialog or GameEventKind.Complete or GameEventKind.FinishRecording
                 or GameEventKind.ChapterCanceled or GameEventKind.DebugSuspend:
                 closedMaps.Add(evt.Map.Key);
                 if (recording!.Completed) Notify("ended");
                 await CloseAsync(ctx);
-                if (evt.Kind is GameEventKind.Complete or GameEventKind.CompletionPending
+                if (evt.Kind is GameEventKind.Complete or GameEventKind.FinishRecording
                     or GameEventKind.ChapterCanceled or GameEventKind.DebugSuspend) ContinuationStore.Publish(ctx.Run, recording);
                 if (evt.Kind == GameEventKind.DebugSuspend)
                     Notify("debug_suspended", recording.SuccessfulClips.Sum(c => c.RequestedEnd - c.Start));

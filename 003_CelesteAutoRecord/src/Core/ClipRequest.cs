@@ -1,4 +1,4 @@
-using Celeste.Mod;
+
 
 namespace CelesteAutoRecord.Core;
 

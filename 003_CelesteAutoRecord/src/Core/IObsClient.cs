@@ -12,7 +12,7 @@ namespace CelesteAutoRecord.Core
         /// <summary>
         /// Sends a request of the given type, with optional data, and returns the reply as JSON.
         /// </summary>
-        Task<JsonElement> RequestAsync(string type, object? data = null, CancellationToken token = default);
+        Task<JsonElement> RequestAsync(string type, object? data = null, CancellationToken cancellationToken = default);
     }
 
     public interface IObsStopClock

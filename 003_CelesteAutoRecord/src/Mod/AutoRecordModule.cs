@@ -97,7 +97,7 @@ public sealed class AutoRecordModule : EverestModule
             config.UseRespawnPositionJoin = Settings.UseRespawnPositionJoin;
             config.IgnoreQuickRoomReturns = Settings.IgnoreQuickRoomReturns;
             return config;
-        }, calibration: Calibration);
+        }, calibrationDisplay: Calibration);
         Recorder.Notification += OnNotice;
         // Resumes earlier processing without the user-requested flag that the retry menu button
         // passes.
