@@ -1,1 +1,0 @@
-namespace Celeste; public class Placeholder {}
