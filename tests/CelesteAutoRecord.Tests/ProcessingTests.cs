@@ -65,6 +65,54 @@ public class ProcessingTests
     }
 }
 
+public class RecoveryAndCleanupTests
+{
+    [Fact]
+    public void RecoverPreparesJobsThatThenProcess()
+    {
+        var output = TestKit.TempDirectory();
+        var (run, _) = ProcessingTests.StoppedRun(output);
+        run.RecordingStopped = false;
+        var session = Path.Combine(run.Directory, "session.json");
+        JsonFiles.Save(session, run);
+        var config = Path.Combine(output, "config.json");
+        JsonFiles.Save(config, new RecorderConfig { OutputDirectory = output, RemoveBlackFrames = false });
+        var live = TestKit.Cli("recover", session, "--config", config);
+        Assert.Equal(1, live.Code);
+        Assert.Contains("--recording-stopped", live.Error);
+        var (code, text, error) = TestKit.Cli("recover", session, "--config", config, "--recording-stopped");
+        Assert.True(code == 0, error);
+        Assert.Contains("Marked the recording stopped.", text);
+        Assert.Contains("Bound 2 clip(s) to raw files.", text);
+        var job = BackgroundProcessing.FindJobs(output).Single();
+        Assert.Contains("job prepared: " + job, text);
+        Assert.Equal(0, TestKit.Cli("process-job", job).Code);
+        Assert.InRange(BackgroundProcessing.ReadStatus(job)!.FinalSeconds, 4.9, 5.1);
+        var old = JsonFiles.ReadManifest(session);
+        old.Schema = 1;
+        JsonFiles.Save(session, old);
+        Assert.Contains("schema 1", TestKit.Cli("recover", session, "--config", config).Error);
+    }
+
+    [Fact]
+    public async Task CleanupDeletesCoveredMaterialsAndRefusesWhileBusy()
+    {
+        var output = TestKit.TempDirectory();
+        var (run, map) = ProcessingTests.StoppedRun(output);
+        var config = new RecorderConfig { OutputDirectory = output, RemoveBlackFrames = false, CleanRawAfterExport = false };
+        var job = BackgroundProcessing.Prepare(run, map, config);
+        Assert.Equal(0, TestKit.Cli("process-job", job).Code);
+        var raw = Path.Combine(run.Directory, "raw", "capture.mkv");
+        using (new FileStream(Path.Combine(output, ".autorecord", "processing.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal("busy", (await Assert.ThrowsAsync<CleanupBlockedException>(() => MaterialCleanup.ClearAsync(config))).Reason);
+        Assert.True(File.Exists(raw));
+        var result = await MaterialCleanup.ClearAsync(config);
+        Assert.Equal((1, 0), (result.Files, result.RetainedRuns));
+        Assert.False(File.Exists(raw));
+        Assert.True(File.Exists(BackgroundProcessing.ReadStatus(job)!.FinalPath));
+    }
+}
+
 internal static class Fluent
 {
     public static T Also<T>(this T value, Action<T> action) { action(value); return value; }
