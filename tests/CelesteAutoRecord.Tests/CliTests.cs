@@ -55,4 +55,25 @@ public class CliTests
             Assert.Single(failed.Error.Trim().Split('\n'));
         }
     }
+
+    [Fact]
+    public void LaunchJobWritesBothWrappersOnlyWhenTheToolsAreComplete()
+    {
+        var output = TestKit.TempDirectory();
+        var (run, map) = ProcessingTests.StoppedRun(output);
+        var job = BackgroundProcessing.Prepare(run, map, new RecorderConfig { OutputDirectory = output });
+        var tools = Path.Combine(TestKit.TempDirectory(), "it's tools");
+        Directory.CreateDirectory(tools);
+        var missing = TestKit.Cli("launch-job", job, "--tools", tools);
+        Assert.Equal(1, missing.Code);
+        Assert.Contains("Background processor is missing", missing.Error);
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(job)!, "ProcessVideo.ps1")));
+        foreach (var file in new[] { "ProcessVideo.ps1", "RemoveBlackFrames.ps1", "runtime/dotnet.exe", "worker/CelesteAutoRecord.Cli.dll" })
+            File.WriteAllText(Path.Combine(tools, file).Also(p => Directory.CreateDirectory(Path.GetDirectoryName(p)!)), "");
+        // Windows PowerShell is started only after both wrappers are written; it is missing here.
+        if (!OperatingSystem.IsWindows()) Assert.Equal(1, TestKit.Cli("launch-job", job, "--tools", tools).Code);
+        foreach (var script in new[] { "ProcessVideo.ps1", "RemoveBlackFrames.ps1" })
+            Assert.Equal($"$ErrorActionPreference = 'Stop'\r\n& '{Path.Combine(tools, script).Replace("'", "''")}' -JobPath '{job}'\r\nexit $LASTEXITCODE\r\n",
+                File.ReadAllText(Path.Combine(Path.GetDirectoryName(job)!, script)));
+    }
 }

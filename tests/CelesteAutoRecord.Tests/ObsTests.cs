@@ -84,4 +84,24 @@ public class ObsTests : IClassFixture<ObsStandIn>
         Assert.Contains("Original OBS recording directory restored.", output);
         Assert.Equal(original, (await client.RequestAsync("GetRecordDirectory")).GetProperty("recordDirectory").GetString());
     }
+
+    [Fact]
+    public void ModHostRecordsAMapIntoACompletedSessionAndAJob()
+    {
+        var (code, text, error) = TestKit.Run("ModHost.dll", "--config", obs.SaveConfig(), "--settings", Path.Combine(obs.Directory, "settings"));
+        Assert.True(code == 0, text + error);
+        foreach (var notice in new[] { "ARMED", "STARTED", "SAVED", "MANUAL_SAVED", "COMPLETION_WAIT", "FINISH_CONFIRM", "ENDED", "MERGING", "HEALTHY", "CLEANUP_PARTIAL" })
+            Assert.Contains("[hud] AUTORECORD_NOTICE_" + notice, text);
+        Assert.Contains("[host] mode ModeA, keep raw True", text);
+        string Printed(string label) => text.Split('\n').Single(line => line.StartsWith(label))[label.Length..].Trim();
+        var run = JsonFiles.ReadManifest(Printed("Session: "));
+        var map = Assert.Single(run.Maps);
+        Assert.True(run.RecordingStopped && map.Completed && !map.Partial);
+        Assert.Contains("strawberry:a-01:7", map.Collected);
+        // One clip up to the death and one from the respawn to the completion.
+        var clips = map.SuccessfulClips.ToList();
+        Assert.Equal(2, clips.Count);
+        Assert.True(clips[0].Start < clips[0].RequestedEnd && clips[0].RequestedEnd <= clips[1].Start && clips[1].Start < clips[1].RequestedEnd);
+        Assert.Equal(BackgroundProcessing.FindJobs(run.OutputDirectory).Single(), Printed("Job: "));
+    }
 }

@@ -204,3 +204,41 @@ public class MediaRuleTests
         }
     }
 }
+
+public class ContinuationTests
+{
+    [Fact]
+    public async Task ImportRefusesWhatCannotContinueAndCopiesWhatCan()
+    {
+        var output = TestKit.TempDirectory();
+        var source = new RunManifest { OutputDirectory = output };
+        source.Directory = IntervalSources.RunDirectory(output, source.Id);
+        var ledger = new SegmentLedger(source, 1.0, 0, false, true);
+        var map = ProcessingTests.Map();
+        ledger.Apply(new GameEvent(GameEventKind.MapStart, map, 0), 0);
+        ledger.Apply(new GameEvent(GameEventKind.Collectible, map, 1, "strawberry:a-00:1"), 1);
+        ledger.Apply(new GameEvent(GameEventKind.SaveAndQuit, map, 2), 2);
+        var session = Path.Combine(source.Directory, "session.json");
+        JsonFiles.Save(session, source);
+        var entry = map with { Key = "key-2", Resuming = true };
+        var target = new MapRecording();
+        Task<bool> Import(MapInfo info) => ContinuationStore.ImportAsync(new RunManifest { OutputDirectory = output }, target, info, default);
+        async Task Refused(MapInfo info, string message) => Assert.Contains(message, (await Assert.ThrowsAsync<InvalidDataException>(() => Import(info))).Message);
+
+        Assert.False(await Import(entry));
+        ContinuationStore.Publish(source, ledger.Current!);
+        await Refused(entry with { RouteId = "../routes" }, "Invalid recording route ID.");
+        await Refused(entry with { Spawn = "a-02:0,0" }, "does not match");
+        await Refused(entry with { SaveSlot = 3 }, "does not match");
+        await Refused(entry, "not finalized");
+        source.RecordingStopped = true;
+        JsonFiles.Save(session, source);
+        await Refused(entry, "Earlier raw recording is missing");
+        File.WriteAllText(Path.Combine(source.Directory, "raw", "capture.mkv").Also(p => Directory.CreateDirectory(Path.GetDirectoryName(p)!)), "");
+        source.RawFiles = IntervalSources.FindRawFiles(source);
+        JsonFiles.Save(session, source);
+        Assert.True(await Import(entry));
+        Assert.Equal(ledger.Current!.SuccessfulClips.Single().Id, target.PrefixClips.Single().Id);
+        Assert.Contains("strawberry:a-00:1", target.Collected);
+    }
+}

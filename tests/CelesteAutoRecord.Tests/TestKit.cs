@@ -5,10 +5,13 @@ namespace CelesteAutoRecord.Tests;
 /// <summary>Runs the built command-line tool and makes small videos with ffmpeg.</summary>
 internal static class TestKit
 {
-    public static (int Code, string Out, string Error) Cli(params string[] args)
+    public static (int Code, string Out, string Error) Cli(params string[] args) => Run("CelesteAutoRecord.Cli.dll", args);
+
+    /// <summary>Runs a program built beside the tests, such as the mod's example host.</summary>
+    public static (int Code, string Out, string Error) Run(string program, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CelesteAutoRecord.Cli.dll"));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
