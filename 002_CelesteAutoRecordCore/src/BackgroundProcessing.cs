@@ -271,8 +271,7 @@ public static class BackgroundProcessing
             {
                 var merged = Path.Combine(scratch, "merged.mkv");
                 await media.CompleteAsync(run, map, CancellationToken.None, merged, progress.Slice(0, .6));
-                if (!File.Exists(final))
-                    removed = (await new BlackFrameCleaner(config).CleanAsync(merged, final, Path.Combine(scratch, "black"), CancellationToken.None, progress.Slice(.6, .4))).RemovedSeconds;
+                removed = (await new BlackFrameCleaner(config).CleanAsync(merged, final, Path.Combine(scratch, "black"), CancellationToken.None, progress.Slice(.6, .4))).RemovedSeconds;
                 File.Delete(merged);
             }
             else await media.CompleteAsync(run, map, CancellationToken.None, final, progress);
