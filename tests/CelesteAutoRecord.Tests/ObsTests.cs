@@ -91,7 +91,9 @@ public class ObsTests : IClassFixture<ObsStandIn>
         var (code, text, error) = TestKit.Run("ModHost.dll", "--config", obs.SaveConfig(), "--settings", Path.Combine(obs.Directory, "settings"));
         Assert.True(code == 0, text + error);
         foreach (var notice in new[] { "ARMED", "STARTED", "SAVED", "MANUAL_SAVED", "COMPLETION_WAIT", "FINISH_CONFIRM", "ENDED", "MERGING", "HEALTHY", "CLEANUP_PARTIAL" })
-            Assert.Contains("[hud] AUTORECORD_NOTICE_" + notice, text);
+            Assert.Contains("[hud] " + RecorderText.Get("AUTORECORD_NOTICE_" + notice), text);
+        // Every status, stage, notice and menu entry the player sees reads as text, not as a key.
+        Assert.DoesNotContain(text.Split('\n'), line => line.StartsWith('[') && line.Contains("AUTORECORD_"));
         Assert.Contains("[host] mode ModeA, keep raw True", text);
         string Printed(string label) => text.Split('\n').Single(line => line.StartsWith(label))[label.Length..].Trim();
         var run = JsonFiles.ReadManifest(Printed("Session: "));
