@@ -592,7 +592,9 @@ public sealed class RecorderService : IAsyncDisposable {
                                     Save(ctx);
                                 }
                             }
-                        } catch (Exception ex) {
+                        } catch (Exception ex) when (!ctx.Stopped) {
+                            // A failed close has already stopped ctx; its error goes on to the
+                            // command loop instead.
                             await FaultAsync(ctx, ex.Message);
                         }
                     } finally {
@@ -605,19 +607,22 @@ public sealed class RecorderService : IAsyncDisposable {
 
     /// <summary>
     /// Stops first so recording and OBS directory are restored while the loop still runs, then
-    /// completes the channel and drains it before cancelling the monitor.
+    /// completes the channel and drains it before cancelling the monitor, even when the stop fails.
     /// </summary>
     public async ValueTask DisposeAsync() {
         if (disposed)
             return;
-        await StopAndWaitAsync();
-        // Set after the stop so its command can still be posted; later posts are dropped.
-        disposed = true;
-        commands.Writer.TryComplete();
-        await commandTask;
-        shutdown.Cancel();
-        await monitorTask;
-        shutdown.Dispose();
+        try {
+            await StopAndWaitAsync();
+        } finally {
+            // Set after the stop so its command can still be posted; later posts are dropped.
+            disposed = true;
+            commands.Writer.TryComplete();
+            await commandTask;
+            shutdown.Cancel();
+            await monitorTask;
+            shutdown.Dispose();
+        }
     }
 
     private sealed class Context {

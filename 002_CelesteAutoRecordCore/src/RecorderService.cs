@@ -634,6 +634,8 @@ public sealed class RecorderService : IAsyncDisposable {
                             double received = RecordClock.Now;
                             // An inactive or paused OBS output is treated as an external stop: the
                             // run is marked faulty, the service disarms and the capture is closed.
+                            // A close that fails has already stopped ctx, so the catch below lets
+                            // its error go on to the command loop, which reports it.
                             if (!status.GetProperty("outputActive").GetBoolean() ||
                                 status.GetProperty("outputPaused").GetBoolean()) {
                                 ctx.Run.HadError = true;
@@ -671,7 +673,7 @@ public sealed class RecorderService : IAsyncDisposable {
                                 ctx.Run.RawFiles = raw;
                                 Save(ctx);
                             }
-                        } catch (Exception exception) { await FaultAsync(ctx, exception.Message); }
+                        } catch (Exception exception) when (!ctx.Stopped) { await FaultAsync(ctx, exception.Message); }
                     } finally { Interlocked.Exchange(ref monitorQueued, 0); }
                 });
             }
@@ -910,9 +912,10 @@ public sealed class RecorderService : IAsyncDisposable {
     } }
     /// <summary>
     /// Order matters: stop and wait first, then block new posts and drain the queue while the
-    /// shutdown token is still live, and only then cancel the token to end the monitor.
+    /// shutdown token is still live, and only then cancel the token to end the monitor; a failed
+    /// stop still shuts down before its error is rethrown.
     /// </summary>
-    public async ValueTask DisposeAsync() { if (disposed) return; await StopAndWaitAsync(); disposed = true; commands.Writer.TryComplete(); await commandTask; shutdown.Cancel(); await monitorTask; shutdown.Dispose(); }
+    public async ValueTask DisposeAsync() { if (disposed) return; try { await StopAndWaitAsync(); } finally { disposed = true; commands.Writer.TryComplete(); await commandTask; shutdown.Cancel(); await monitorTask; shutdown.Dispose(); } }
     /// <summary>
     /// Per-capture state, built from one config snapshot and ended by CloseAsync or FaultAsync.
     /// </summary>
