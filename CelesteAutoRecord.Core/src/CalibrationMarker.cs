@@ -52,15 +52,15 @@ public static class CalibrationMarker
             int first = left;
             while (left < width && gray[top * width + left] >= 200) left++;
             int widthRun = left - first;
-            if (widthRun < 36 * 4) continue;
+            if (widthRun < Columns * 4) continue;
             // Example: a 180-pixel run gives 5-pixel cells, so row 2 is sampled at top + 12 and
             // column 0 at first + 2.
-            double cell = widthRun / 36.0;
-            if (top + 6 * cell > height) continue;
+            double cell = widthRun / (double)Columns;
+            if (top + Rows * cell > height) continue;
             uint value = 0;
             bool ok = true;
-            for (int r = 0; r < 6 && ok; r++)
-            for (int c = 0; c < 36; c++)
+            for (int r = 0; r < Rows && ok; r++)
+            for (int c = 0; c < Columns; c++)
             {
                 int sy = (int)(top + (r + .5) * cell), sx = (int)(first + (c + .5) * cell);
                 byte p = gray[sy * width + sx];

@@ -65,7 +65,7 @@ namespace CelesteAutoRecord.Mod {
             var displayed = MarkerRendered(RecordClock.Now);
             if (displayed is not { } index) return;
             Draw.Rect(200, 380, 1520, 320, Color.Black);
-            for (var y = 0; y < 6; y++) for (var x = 0; x < 36; x++) if (CalibrationMarker.White(index, x, y)) Draw.Rect(240 + x * 40, 420 + y * 40, 40, 40, Color.White);
+            for (var y = 0; y < CalibrationMarker.Rows; y++) for (var x = 0; x < CalibrationMarker.Columns; x++) if (CalibrationMarker.White(index, x, y)) Draw.Rect(240 + x * 40, 420 + y * 40, 40, 40, Color.White);
             ActiveFont.DrawOutline(RecorderText.Get("AUTORECORD_CALIBRATING"), new Vector2(960, 330), new Vector2(.5f, .5f), Vector2.One * .65f, Color.White, 2, Color.Black);
         }
 
