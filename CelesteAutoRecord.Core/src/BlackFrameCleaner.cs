@@ -35,9 +35,9 @@ public sealed class BlackFrameCleaner
     {
         // Loosening applies only with the safety flag and Crf above zero. Example: pixel 0.1
         // becomes 0.10456…, capped at 0.2; picture 0.98 becomes 0.979, floored at 0.9.
-        var boundary = encodingSafety && config.Crf > 0;
-        var pixel = boundary ? Math.Min(.2, config.BlackPixelThreshold + 0.0045662100456621) : config.BlackPixelThreshold;
-        var picture = boundary ? Math.Max(.9, config.BlackPictureThreshold - .001) : config.BlackPictureThreshold;
+        var loosen = encodingSafety && config.Crf > 0;
+        var pixel = loosen ? Math.Min(.2, config.BlackPixelThreshold + 0.0045662100456621) : config.BlackPixelThreshold;
+        var picture = loosen ? Math.Max(.9, config.BlackPictureThreshold - .001) : config.BlackPictureThreshold;
         return string.Create(CultureInfo.InvariantCulture,
             $"settb=expr=1/1000000,blackdetect=d=0:pix_th={pixel}:" +
             $"pic_th={picture},metadata=mode=print:file=-:direct=1");
@@ -57,11 +57,11 @@ public sealed class BlackFrameCleaner
         var result = await MediaExporter.FfmpegAsync(config.FfmpegPath,
             ["-hide_banner", "-loglevel", "error", "-xerror", "-nostdin",
              "-copyts", "-seek_timestamp", "1",
-             "-ss", V(decodeStart), "-t",
-             V(range.End - decodeStart + info.FrameDuration),
+             "-ss", Number(decodeStart), "-t",
+             Number(range.End - decodeStart + info.FrameDuration),
              "-threads", "1", "-i", input,
              "-map", "0:v:0", "-an", "-vf", string.Concat(
-                $"trim=start={V(range.Start)}:end={V(range.End)},",
+                $"trim=start={Number(range.Start)}:end={Number(range.End)},",
                 Filter(config, encodingSafety)),
              "-fps_mode", "passthrough",
              "-enc_time_base:v", "1:1000000", "-f", "null", "-"],
@@ -187,5 +187,5 @@ public sealed class BlackFrameCleaner
     /// <summary>
     /// Fixed six decimals with a dot separator, whatever the culture: 4 gives "4.000000".
     /// </summary>
-    internal static string V(double value) => value.ToString("0.000000", CultureInfo.InvariantCulture);
+    internal static string Number(double value) => value.ToString("0.000000", CultureInfo.InvariantCulture);
 }
