@@ -550,20 +550,20 @@ public sealed class AutoRecordModule : EverestModule
     private void StartVisible(Level level, Player player, double frameTime)
     {
         if (isLobby && !Settings.RecordMenusAndLobbies) return;
-        bool loadingInputActive = GameplayVisibility.CanStart(level, player);
+        bool gameplayVisible = GameplayVisibility.CanStart(level, player);
         // After a death or a resume the start is moved back by the respawn delay so fade lag is
         // not counted as gameplay.
         int fadeLagMs = died || resuming || debugResumeFrom is not null ? Recorder.RespawnDelayMs : 0;
         // The map, position and spawn are taken at the first visible frame, not when the start
         // becomes ready later.
-        if (loadingInputActive && visibleStart.FirstVisibleAt is null)
+        if (gameplayVisible && visibleStart.FirstVisibleAt is null)
         {
             visibleMap = Info(level);
             visiblePosition = Position(level);
             visibleSpawn = level.Session.RespawnPoint;
             collectibles.Reset(level.Session);
         }
-        if (!visibleStart.Ready(loadingInputActive, frameTime, fadeLagMs)) return;
+        if (!visibleStart.Ready(gameplayVisible, frameTime, fadeLagMs)) return;
         var map = visibleMap ?? Info(level);
         double started = visibleStart.StartTime(fadeLagMs);
         // The first ready start sends MapStarted; after that, ready starts only matter after a
@@ -698,10 +698,10 @@ public sealed class AutoRecordModule : EverestModule
         bool roomChanged = level.Session.Level != room;
         // A respawn change takes priority over a room change, so a room entered with a new
         // checkpoint sends only Checkpoint.
-        bool respawnpointChanged = level.Session.RespawnPoint != spawnPoint;
+        bool respawnPointChanged = level.Session.RespawnPoint != spawnPoint;
         spawnPoint = level.Session.RespawnPoint;
         room = level.Session.Level;
-        if (respawnpointChanged) Send(GameEventKind.Checkpoint, level);
+        if (respawnPointChanged) Send(GameEventKind.Checkpoint, level);
         else if (roomChanged) Send(GameEventKind.RoomChange, level);
     }
     private void Complete(Level level)
@@ -849,12 +849,11 @@ public sealed class AutoRecordModule : EverestModule
         // The first route seen on this entry is kept as the running map's route.
         mapRouteId ??= session.RouteId;
         mapSaveSlot = SaveData.Instance?.FileSlot ?? -1;
-        var map = new MapInfo(mapKey, sid, Dialog.Clean(areaData.Name) + " " + level.Session.Area.Mode.ToString(),
+        return new MapInfo(mapKey, sid, Dialog.Clean(areaData.Name) + " " + level.Session.Area.Mode.ToString(),
             SpawnKey(level), !level.Session.StartedFromBeginning || resuming,
             session.RouteId, SaveData.Instance?.FileSlot ?? -1, resuming, false, isLobby,
             debugResumeFrom, RespawnPointKey(level), level.Session.Level,
             level.Session.RespawnPoint is { } spawn ? new PlayerPosition(spawn.X, spawn.Y, level.Session.Level) : null);
-        return map;
     }
 
     /// <summary>
