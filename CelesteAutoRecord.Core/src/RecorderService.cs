@@ -651,12 +651,12 @@ public sealed class RecorderService : IAsyncDisposable {
                                 if (ctx.Run.ClockSamples.Count > 120) ctx.Run.ClockSamples.RemoveAt(0);
                                 // GameEvent times are on the game's wall clock,
                                 // but OBS seeks on its possibly-drifted media
-                                // clock.  Once a Picture-in-Picture oracle has
+                                // clock.  Once the picture calibration has
                                 // calibrated the video, the two clocks must not
                                 // be allowed to fight: otherwise valid
                                 // continuations are skipped as overlaps and
                                 // fallbacks are trimmed by the same drift.
-                                // PiP therefore owns the timeline for the rest
+                                // It therefore owns the timeline for the rest
                                 // of a capture.
                                 if (ctx.Run.PictureCalibration is null)
                                     ctx.TimeOffset = ObsClock.Adjust(ctx.TimeOffset,
@@ -720,7 +720,7 @@ public sealed class RecorderService : IAsyncDisposable {
                 // The clean game frame is already a bounded cross-process
                 // sample; waiting after it cannot reveal an earlier frame. The
                 // remainder instead covers OBS's actual segment-cut boundary
-                // and its encoder/output lookahead, which PiP and OBS's
+                // and its encoder/output lookahead, which the picture calibration and OBS's
                 // wall-clock-derived media seek leave ahead of this stop marker.
                 : 2000;
             if (captureDelayMs > 0) await Task.Delay(captureDelayMs);
